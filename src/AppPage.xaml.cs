@@ -7,14 +7,12 @@ using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Media.Imaging;
 using Windows.UI.Xaml.Navigation;
 using Windows.UI.Xaml.Media;
-using Windows.System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using Windows.Storage;
 using Windows.Storage.Streams;
 using Windows.Web.Http;
 using Windows.UI.Core;
-using Windows.ApplicationModel.Store;
 using System.IO;
 
 namespace MEmarket

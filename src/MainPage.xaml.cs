@@ -339,7 +339,7 @@ namespace MEmarket
             // Передаём все приложения
             var allApps = this.DefaultViewModel["AllApps"] as ObservableCollection<AppItem>;
             // The search page gets a snapshot copy of the list. If no load has finished yet, the
-            // view model has no AllApps entry and the indexer may throw before this line.
+            // view model has no AllApps entry, which reads as null, and the search starts empty.
             var appsList = allApps != null ? allApps.ToList() : new List<AppItem>();
             if (!this.Frame.Navigate(typeof(SearchPage), appsList))
                 throw new Exception(this.resourceLoader.GetString("NavigationFailedExceptionMessage"));
