@@ -26,6 +26,18 @@ namespace MEmarket
         public NavigationHelper NavigationHelper => navigationHelper;
         public ObservableDictionary DefaultViewModel => defaultViewModel;
 
+        public SettingsPage()
+        {
+            this.InitializeComponent();
+
+            this.navigationHelper = new NavigationHelper(this);
+            this.navigationHelper.LoadState += NavigationHelper_LoadState;
+            this.navigationHelper.SaveState += NavigationHelper_SaveState;
+
+            Repositories = App.Repositories;
+            this.Loaded += SettingsPage_Loaded;
+        }
+
         private void TextBlock_SelectionChanged(object sender, RoutedEventArgs e)
         {
         }
