@@ -234,7 +234,7 @@ namespace MEmarket
             var originalUri = bitmap.UriSource.AbsoluteUri;
             // Tag holds the URI that already failed once, so a fallback icon that also fails does
             // not trigger a second replacement and the handler cannot loop.
-            if (image.Tag as string == originalUri)
+            if (image.Tag != null)
             {
                 return;
             }

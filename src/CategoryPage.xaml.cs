@@ -115,9 +115,9 @@ namespace MEmarket
             if (bitmap == null || bitmap.UriSource == null) return;
 
             string failedUrl = bitmap.UriSource.AbsoluteUri;
-            // The Tag holds the last address already handed to the fallback. If the fallback
-            // returns that same address, the image is left broken instead of looping.
-            if ((image.Tag as string) == failedUrl) return;
+            // The Tag holds the address that already failed once. Once it is set, a fallback that
+            // fails as well leaves the image broken instead of looping.
+            if (image.Tag != null) return;
 
             var fallbackUri = App.GetFallbackIconUri(bitmap.UriSource);
             // A null fallback means there is no other address, so the failed image stays as it is.

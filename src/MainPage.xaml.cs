@@ -368,7 +368,7 @@ namespace MEmarket
             string originalUrl = bmp.UriSource.AbsoluteUri;
 
             // Avoid infinite loop: if fallback already attempted, stop
-            if (img.Tag as string == originalUrl)
+            if (img.Tag != null)
                 return;
 
             // A null fallback URI means no retry is made, and the broken image stays as it is.

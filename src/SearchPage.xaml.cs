@@ -109,7 +109,7 @@ namespace MEmarket
             if (bitmap == null || bitmap.UriSource == null) return;
 
             string failedUrl = bitmap.UriSource.AbsoluteUri;
-            if ((image.Tag as string) == failedUrl) return;
+            if (image.Tag != null) return;
 
             var fallbackUri = App.GetFallbackIconUri(bitmap.UriSource);
             if (fallbackUri != null)
