@@ -106,16 +106,16 @@ namespace MEmarket.Tests
             Directory.Delete(Folder, true);
         }
 
-        /// <summary>The lines of a screen between two lines (the section's header and the next one).</summary>
-        public static List<string> Section(string screen, string from, string to)
+        /// <summary>The lines of a screen after a line (a section's header) up to another, or to the end.</summary>
+        public static List<string> Section(string screen, string from, string to = null)
         {
             var lines = screen.Split('\n').ToList();
-            int start = lines.IndexOf(from) + 1;
-            return lines.GetRange(start, lines.IndexOf(to, start) - start);
+            int start = lines.IndexOf(from) + 1, end = lines.IndexOf(to, start);
+            return lines.GetRange(start, (end < 0 ? lines.Count : end) - start);
         }
 
         /// <summary>The names of the listed apps in a section: each item's first line that is no icon.</summary>
-        public static List<string> Names(string screen, string from, string to)
+        public static List<string> Names(string screen, string from, string to = null)
         {
             var names = new List<string>();
             foreach (var line in Section(screen, from, to))
