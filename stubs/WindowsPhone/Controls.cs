@@ -179,11 +179,9 @@ namespace Windows.UI.Xaml.Controls
 
     public sealed class ComboBoxItem : ContentControl { }
 
-    public sealed class ComboBox : FrameworkElement
+    public class Selector : FrameworkElement
     {
-        private int selectedIndex = -1;
-
-        public ItemCollection Items { get; } = new ItemCollection();
+        private protected int selectedIndex = -1;
 
         /// <summary>Setting another index raises SelectionChanged at once.</summary>
         public int SelectedIndex
@@ -197,9 +195,14 @@ namespace Windows.UI.Xaml.Controls
             }
         }
 
-        public object SelectedItem => selectedIndex >= 0 && selectedIndex < Items.Count ? Items[selectedIndex] : null;
-
         public event EventHandler<SelectionChangedEventArgs> SelectionChanged;
+    }
+
+    public sealed class ComboBox : Selector
+    {
+        public ItemCollection Items { get; } = new ItemCollection();
+
+        public object SelectedItem => selectedIndex >= 0 && selectedIndex < Items.Count ? Items[selectedIndex] : null;
 
         internal override void Render(Screen s)
         {
@@ -217,25 +220,13 @@ namespace Windows.UI.Xaml.Controls
         public object Header { get; set; }
     }
 
-    public sealed class Pivot : FrameworkElement
+    public sealed class Pivot : Selector
     {
         private readonly List<PivotItem> items = new List<PivotItem>();
-        private int selectedIndex;
+
+        public Pivot() { selectedIndex = 0; }
 
         public string Title { get; set; }
-
-        public int SelectedIndex
-        {
-            get => selectedIndex;
-            set
-            {
-                if (selectedIndex == value) return;
-                selectedIndex = value;
-                SelectionChanged?.Invoke(this, new SelectionChangedEventArgs());
-            }
-        }
-
-        public event EventHandler<SelectionChangedEventArgs> SelectionChanged;
 
         internal override IEnumerable<UIElement> Parts => items;
         internal override void AddChild(object child) => items.Add(Adopt((PivotItem)child));
