@@ -109,7 +109,7 @@ namespace Windows.UI.Xaml.Controls
             bool loaded;
             try
             {
-                if (uri.Scheme == "ms-appx") loaded = File.Exists(Path.Combine(AppContext.BaseDirectory, uri.AbsolutePath.TrimStart('/')));
+                if (uri.Scheme == "ms-appx") loaded = File.Exists(XamlLoader.AppFile(uri));
                 else using (var response = await Windows.Web.Http.HttpClient.Net.GetAsync(uri)) loaded = response.IsSuccessStatusCode;
             }
             catch (Exception)

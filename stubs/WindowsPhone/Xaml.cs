@@ -140,7 +140,10 @@ namespace Windows.UI.Xaml
             .Where(t => t.IsPublic && t.Namespace.StartsWith("Windows.UI.Xaml")).ToDictionary(t => t.Name);
 
         internal static void Load(object root, Uri uri)
-            => Fill(root, XDocument.Load(System.IO.Path.Combine(AppContext.BaseDirectory, uri.AbsolutePath.TrimStart('/'))).Root, root, false);
+            => Fill(root, XDocument.Load(AppFile(uri)).Root, root, false);
+
+        /// <summary>The file in the app's folder that an ms-appx:/// address names.</summary>
+        internal static string AppFile(Uri uri) => System.IO.Path.Combine(AppContext.BaseDirectory, uri.AbsolutePath.TrimStart('/'));
 
         internal static object Create(XElement e, object root, bool inTemplate)
         {
