@@ -321,14 +321,17 @@ namespace MEmarket
                 await statusBar.ShowAsync();
                 statusBar.ProgressIndicator.Text = "Скачивание " + appName;
                 statusBar.ProgressIndicator.ProgressValue = null;
+                await statusBar.ProgressIndicator.ShowAsync();
 
                 try
                 {
                     var httpClient = new HttpClient();
-                    using (var response = await httpClient.GetAsync(new Uri(downloadUrl)))
+                    using (var response = (await httpClient.GetAsync(new Uri(downloadUrl))).EnsureSuccessStatusCode())
                     using (var inputStream = await response.Content.ReadAsInputStreamAsync())
                     {
                         Stream fileStream = await file.OpenStreamForWriteAsync();
+                        // A file picked to be overwritten keeps its old length until it is cut.
+                        fileStream.SetLength(0);
                         using (var outputStream = fileStream)
                         {
                             Windows.Storage.Streams.Buffer buffer = new Windows.Storage.Streams.Buffer(65536);
@@ -345,12 +348,14 @@ namespace MEmarket
                             }
                         }
                     }
+                    await statusBar.ProgressIndicator.HideAsync();
 
                     // Notification
                     await new MessageDialog(string.Format("Приложение {0} скачано.", appName), "(o^?^o)").ShowAsync();
                 }
                 catch (Exception ex)
                 {
+                    await statusBar.ProgressIndicator.HideAsync();
                     await new MessageDialog(string.Format("Ошибка скачивания: {0}", ex.Message)).ShowAsync();
                 }
             }

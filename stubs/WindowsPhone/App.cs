@@ -143,10 +143,25 @@ namespace Windows.UI.ViewManagement
         }
     }
 
+    /// <summary>Its text shows only while it is shown.</summary>
     public sealed class StatusBarProgressIndicator
     {
+        internal bool Shown;
+
         public string Text { get; set; }
         public double? ProgressValue { get; set; }
+
+        public Task ShowAsync()
+        {
+            Shown = true;
+            return Task.CompletedTask;
+        }
+
+        public Task HideAsync()
+        {
+            Shown = false;
+            return Task.CompletedTask;
+        }
     }
 }
 

@@ -204,7 +204,7 @@ namespace WindowsPhone
         {
             var s = new Screen();
             var bar = StatusBar.Current;
-            if (bar != null && bar.Shown) s.Add(null, "(status bar) " + bar.ProgressIndicator.Text);
+            if (bar != null && bar.Shown && bar.ProgressIndicator.Shown) s.Add(null, "(status bar) " + bar.ProgressIndicator.Text);
             if (overlays.Count > 0) overlays[^1].Render(s);
             else Window.Current.Content?.Render(s);
             return s;
@@ -249,8 +249,9 @@ namespace WindowsPhone
 
             public void Back() => Finish(false);
 
-            /// <summary>Save makes the file in Documents; then the app comes back and is
-            /// activated with the continuation (File null after cancel).</summary>
+            /// <summary>Save makes the file in Documents, or keeps a file of that name as it is, as
+            /// the phone's picker does; then the app comes back and is activated with the
+            /// continuation (File null after cancel).</summary>
             private void Finish(bool save)
             {
                 overlays.Remove(this);
@@ -260,7 +261,7 @@ namespace WindowsPhone
                     var type = picker.FileTypeChoices.Values.SelectMany(v => v).FirstOrDefault() ?? "";
                     var fileName = name.Text.EndsWith(type, StringComparison.OrdinalIgnoreCase) ? name.Text : name.Text + type;
                     var path = Path.Combine(Directory.CreateDirectory(Path.Combine(dataFolder, "Documents")).FullName, fileName);
-                    File.Create(path).Dispose();
+                    File.Open(path, FileMode.OpenOrCreate).Dispose();
                     file = new StorageFile(path);
                 }
                 Window.Current.SetVisible(true);

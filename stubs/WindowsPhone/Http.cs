@@ -23,6 +23,13 @@ namespace Windows.Web.Http
 
         public IHttpContent Content => new HttpContent(response.Content);
 
+        /// <summary>Throws on a failed status.</summary>
+        public HttpResponseMessage EnsureSuccessStatusCode()
+        {
+            response.EnsureSuccessStatusCode();
+            return this;
+        }
+
         public void Dispose() => response.Dispose();
     }
 

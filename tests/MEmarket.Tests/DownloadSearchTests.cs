@@ -7,13 +7,15 @@ namespace MEmarket.Tests
     public class DownloadSearchTests
     {
         [Fact]
-        public void Download_saves_the_picked_version_into_the_chosen_file()
+        public void Download_saves_the_picked_version_into_the_chosen_file_over_a_longer_one()
         {
             using var catalogue = new Catalogue();
             catalogue.Add("/files/n1.xap", "version one ✓");
             var versions = new[] { new { version = "1.0", download_url = "files/n1.xap" }, new { version = "2.0", download_url = "files/n2.xap" } };
             using var phone = new Phone(catalogue.Repo("/p.json", App("n", "Notes").With("base_url", catalogue.Url).With("versions", versions)));
             phone.Start();
+            Directory.CreateDirectory(Path.Combine(phone.Folder, "Documents"));
+            File.WriteAllText(Path.Combine(phone.Folder, "Documents", "n1.xap"), "an older and longer package");
             Device.Tap("Notes");
             Device.Tap("1.0");
 
@@ -23,12 +25,13 @@ namespace MEmarket.Tests
         }
 
         [Fact]
-        public void Download_offers_the_file_type_of_the_extension_and_reports_a_missing_link_a_cancel_and_a_dead_address()
+        public void Download_offers_the_file_type_of_the_extension_and_reports_a_missing_link_a_cancel_a_dead_address_and_an_error_status()
         {
             using var catalogue = new Catalogue();
             var dead = "http://127.0.0.1:" + Catalogue.FreePort() + "/dead.appx";
             using var phone = new Phone(catalogue.Repo("/p.json", App("a", "NoLink"), App("b", "Dead").With("download_url", dead),
-                App("c", "Bundle").With("download_url", "http://127.0.0.1:9/c.appxbundle"), App("d", "Zip").With("download_url", "http://127.0.0.1:9/d.zip")));
+                App("c", "Bundle").With("download_url", "http://127.0.0.1:9/c.appxbundle"), App("d", "Zip").With("download_url", "http://127.0.0.1:9/d.zip"),
+                App("f", "Gone").With("download_url", catalogue.Url + "gone.xap")));
             phone.Start();
             var documents = Path.Combine(phone.Folder, "Documents");
 
@@ -46,6 +49,13 @@ namespace MEmarket.Tests
             Device.Tap("Zip");
             Assert.Contains("Файлы приложений (.zip)\n> d.zip", Device.Tap("Скачать"));
             Device.Back();
+            Device.Back();
+
+            Device.Tap("Gone");
+            Device.Tap("Скачать");
+            Assert.Contains("Ошибка скачивания: ", Device.Tap("Save"));
+            Assert.Equal("", File.ReadAllText(Path.Combine(documents, "gone.xap")));
+            Device.Tap("Close");
             Device.Back();
 
             Device.Tap("Dead");
