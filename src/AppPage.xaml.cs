@@ -162,9 +162,9 @@ namespace MEmarket
             {
                 var savePicker = new Windows.Storage.Pickers.FileSavePicker();
                 savePicker.SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.DocumentsLibrary;
-                // The suggested name is the last segment of the URL, e.g. ".../files/game.xap"
-                // gives "game.xap"; a query string would stay in the name and extension.
-                var fileNameGuess = Path.GetFileName(selectedApp.DownloadUrl);
+                // The suggested name is the last segment of the URL without its query, e.g.
+                // ".../files/game.xap?id=1" gives "game.xap".
+                var fileNameGuess = Path.GetFileName(selectedApp.DownloadUrl.Split('?', '#')[0]);
                 // Lower-casing lets "GAME.XAP" match the ".xap" branch below.
                 var extensionLower = Path.GetExtension(fileNameGuess).ToLower();
 
@@ -183,8 +183,8 @@ namespace MEmarket
                 else
                 {
                     // With no recognised extension the choice list gets whatever the URL ends
-                    // with, including an empty string when there is no extension at all.
-                    savePicker.FileTypeChoices.Add("Файлы приложений", new List<string>() { extensionLower });
+                    // with, or "." (a name with no extension) when there is no extension at all.
+                    savePicker.FileTypeChoices.Add("Файлы приложений", new List<string>() { extensionLower == "" ? "." : extensionLower });
                 }
                 savePicker.SuggestedFileName = fileNameGuess;
 

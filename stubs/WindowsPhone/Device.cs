@@ -259,7 +259,8 @@ namespace WindowsPhone
                 if (save)
                 {
                     var type = picker.FileTypeChoices.Values.SelectMany(v => v).FirstOrDefault() ?? "";
-                    var fileName = name.Text.EndsWith(type, StringComparison.OrdinalIgnoreCase) ? name.Text : name.Text + type;
+                    // The type "." is a name with no extension; Windows drops a name's trailing dots.
+                    var fileName = (name.Text.EndsWith(type, StringComparison.OrdinalIgnoreCase) ? name.Text : name.Text + type).TrimEnd('.');
                     var path = Path.Combine(Directory.CreateDirectory(Path.Combine(dataFolder, "Documents")).FullName, fileName);
                     File.Open(path, FileMode.OpenOrCreate).Dispose();
                     file = new StorageFile(path);

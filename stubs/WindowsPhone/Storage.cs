@@ -83,8 +83,14 @@ namespace Windows.Storage.Pickers
         public string SuggestedFileName { get; set; } = "";
         public ValueSet ContinuationData { get; } = new ValueSet();
 
-        /// <summary>The app leaves the screen for the device's save screen (Device.cs).</summary>
-        public void PickSaveFileAndContinue() => WindowsPhone.Device.ShowSaveScreen(this);
+        /// <summary>The app leaves the screen for the device's save screen (Device.cs). A file type
+        /// must start with "." and hold no character that a file name can't.</summary>
+        public void PickSaveFileAndContinue()
+        {
+            if (FileTypeChoices.Values.SelectMany(t => t).Any(t => !t.StartsWith('.') || t.IndexOfAny("\\/:*?\"<>|".ToCharArray()) >= 0))
+                throw new ArgumentException();
+            WindowsPhone.Device.ShowSaveScreen(this);
+        }
     }
 }
 

@@ -31,6 +31,7 @@ namespace MEmarket.Tests
             var dead = "http://127.0.0.1:" + Catalogue.FreePort() + "/dead.appx";
             using var phone = new Phone(catalogue.Repo("/p.json", App("a", "NoLink"), App("b", "Dead").With("download_url", dead),
                 App("c", "Bundle").With("download_url", "http://127.0.0.1:9/c.appxbundle"), App("d", "Zip").With("download_url", "http://127.0.0.1:9/d.zip"),
+                App("q", "Query").With("download_url", "http://127.0.0.1:9/q.xap?token=1"), App("e", "NoExtension").With("download_url", "http://127.0.0.1:9/get"),
                 App("f", "Gone").With("download_url", catalogue.Url + "gone.xap")));
             phone.Start();
             var documents = Path.Combine(phone.Folder, "Documents");
@@ -48,6 +49,16 @@ namespace MEmarket.Tests
 
             Device.Tap("Zip");
             Assert.Contains("Файлы приложений (.zip)\n> d.zip", Device.Tap("Скачать"));
+            Device.Back();
+            Device.Back();
+
+            Device.Tap("Query");
+            Assert.Contains("XAP-файлы (.xap)\n> q.xap\n", Device.Tap("Скачать"));
+            Device.Back();
+            Device.Back();
+
+            Device.Tap("NoExtension");
+            Assert.Contains("Файлы приложений (.)\n> get\n", Device.Tap("Скачать"));
             Device.Back();
             Device.Back();
 
