@@ -211,6 +211,23 @@ namespace MEmarket
             return baseUrl + relativeOrAbsoluteUrl.TrimStart('/');
         }
 
+        /// <summary>
+        /// Compares versions part by part between the dots: numbers by value, so "1.10" is above
+        /// "1.9", other parts as text; with equal parts the longer version is the higher.
+        /// </summary>
+        public static int CompareVersions(string x, string y)
+        {
+            var left = (x ?? string.Empty).Split('.');
+            var right = (y ?? string.Empty).Split('.');
+            for (int i = 0; i < Math.Min(left.Length, right.Length); i++)
+            {
+                long l, r;
+                int result = long.TryParse(left[i], out l) && long.TryParse(right[i], out r) ? l.CompareTo(r) : string.CompareOrdinal(left[i], right[i]);
+                if (result != 0) return result;
+            }
+            return left.Length.CompareTo(right.Length);
+        }
+
         public static Uri GetFallbackIconUri(Uri sourceUri)
         {
             if (sourceUri == null) return null;

@@ -116,9 +116,8 @@ namespace MEmarket
 
                     // Очищаем и заполняем комбобокс версиями
                     VersionComboBox.Items.Clear();
-                    // Versions are ordered as plain strings, so "10.0" sorts below "9.0"; index 0
-                    // is the highest by ordinal text, not necessarily the newest.
-                    var sortedVersions = allVersions.OrderByDescending(v => v.Version).ToList();
+                    // Newest first, by App.CompareVersions, as the hub picks the entry it shows.
+                    var sortedVersions = allVersions.OrderByDescending(v => v.Version, Comparer<string>.Create(App.CompareVersions)).ToList();
                     foreach (var version in sortedVersions)
                     {
                         var item = new ComboBoxItem
@@ -133,8 +132,8 @@ namespace MEmarket
                     if (VersionComboBox.Items.Count > 0)
                     {
                         // Setting the index raises SelectionChanged, which refreshes the size text
-                        // for the version shown first instead of currentApp.
-                        VersionComboBox.SelectedIndex = 0;
+                        // for the version opened, or for the first one if it is no longer listed.
+                        VersionComboBox.SelectedIndex = Math.Max(0, sortedVersions.IndexOf(currentApp));
                     }
                 }
             }

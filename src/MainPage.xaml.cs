@@ -88,11 +88,10 @@ namespace MEmarket
             {
                 var allApps = await LoadAllAppsFromRepositories();
 
-                // Apps sharing an Id collapse to one entry whose Version sorts highest by ordinal
-                // string comparison, not numeric comparison, so "1.10" loses to "1.9" and "2.0"
-                // beats both. The pick spans every repository, so a later repository can replace
-                // an app from an earlier one.
-                var unique = allApps.GroupBy(a => a.Id).Select(g => g.OrderByDescending(a => a.Version).First()).ToList();
+                // Apps sharing an Id collapse to one entry with the highest Version by
+                // App.CompareVersions, so "1.10" beats "1.9". The pick spans every repository, so a
+                // later repository can replace an app from an earlier one.
+                var unique = allApps.GroupBy(a => a.Id).Select(g => g.OrderByDescending(a => a.Version, Comparer<string>.Create(App.CompareVersions)).First()).ToList();
 
                 // Filter by OS
                 if (!App.ShowAllOs)

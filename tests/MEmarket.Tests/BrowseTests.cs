@@ -32,15 +32,15 @@ namespace MEmarket.Tests
         {
             using var catalogue = new Catalogue();
             catalogue.Add("/img/notes.png", "png");
-            var newer = catalogue.Repo("/a.json", Notes(catalogue, "2.0", "2 MB"), App("c", "Chess", "3.1"));
-            var older = catalogue.Repo("/b.json", Notes(catalogue, "1.0", "1 MB"));
+            var older = catalogue.Repo("/a.json", Notes(catalogue, "1.9", "1 MB"), App("c", "Chess", "3.1"));
+            var newer = catalogue.Repo("/b.json", Notes(catalogue, "1.10", "2 MB"));
             using var phone = new Phone(newer, older);
             phone.Start();
 
             var screen = Device.Tap("Notes");
-            Assert.StartsWith($"(image) {catalogue.Url}img/notes.png\nNotes\nAnna\n(•) 2.0\n( ) 1.0\nРазмер: 2 MB\n", screen);
+            Assert.StartsWith($"(image) {catalogue.Url}img/notes.png\nNotes\nAnna\n(•) 1.10\n( ) 1.9\nРазмер: 2 MB\n", screen);
             Assert.Contains("Notes description", screen);
-            Assert.Contains("Размер: 1 MB", Device.Tap("1.0"));
+            Assert.Contains("Размер: 1 MB", Device.Tap("1.9"));
             Device.Back();
 
             screen = Device.Tap("Chess");

@@ -31,7 +31,7 @@ namespace MEmarket.Tests
         }
 
         [Fact]
-        public void Hub_keeps_one_entry_per_id_with_the_ordinally_highest_version_across_repositories()
+        public void Hub_keeps_one_entry_per_id_with_the_highest_version_by_number_across_repositories()
         {
             using var catalogue = new Catalogue();
             var first = catalogue.Repo("/a.json",
@@ -40,7 +40,7 @@ namespace MEmarket.Tests
             var second = catalogue.Repo("/b.json", App("x", "X nine", "1.9"));
             using var phone = new Phone(first, second);
 
-            Assert.Equal(new[] { "X nine", "Versions" }, Phone.Names(phone.Start(), "все приложения", "категории"));
+            Assert.Equal(new[] { "X ten", "Versions" }, Phone.Names(phone.Start(), "все приложения", "категории"));
         }
 
         [Fact]
