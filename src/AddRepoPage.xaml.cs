@@ -21,9 +21,10 @@ namespace MEmarket
             RepoUrl = RepoUrlTextBox.Text.Trim();
 
             // Setting Cancel keeps the dialog open, so a blank or whitespace-only entry can't be
-            // confirmed; RepoUrl still holds the empty string afterwards.
+            // confirmed; RepoUrl goes back to null, so a cancel after it still leaves null.
             if (string.IsNullOrEmpty(RepoUrl))
             {
+                RepoUrl = null;
                 args.Cancel = true;
             }
         }

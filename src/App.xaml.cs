@@ -98,7 +98,7 @@ namespace MEmarket
         public static async Task LoadAppsAsync()
         {
             var list = new List<Models.AppItem>();
-            var _httpClient = new HttpClient();
+            using var _httpClient = new HttpClient();
             foreach(var rep in Repositories)
             {
                 try
@@ -342,7 +342,7 @@ namespace MEmarket
 
                 try
                 {
-                    var httpClient = new HttpClient();
+                    using var httpClient = new HttpClient();
                     using (var response = (await httpClient.GetAsync(new Uri(downloadUrl))).EnsureSuccessStatusCode())
                     using (var inputStream = await response.Content.ReadAsInputStreamAsync())
                     {

@@ -132,7 +132,7 @@ namespace MEmarket
         private async Task<List<AppItem>> LoadAllAppsFromRepositories()
         {
             var allApps = new List<AppItem>();
-            var client = new HttpClient();
+            using var client = new HttpClient();
 
             foreach (var repo in App.Repositories)
             {

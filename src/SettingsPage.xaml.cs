@@ -138,7 +138,7 @@ namespace MEmarket
         {
             try
             {
-                var client = new HttpClient();
+                using var client = new HttpClient();
                 // The ticks query string makes every request URL unique so a cached copy of the
                 // description file is not returned. The URL is assumed to have no query of its
                 // own, since "?v=" is appended as is.

@@ -116,7 +116,7 @@ namespace MEmarket.ViewModels
         private async Task<List<AppItem>> LoadAllAppsFromRepositoriesAsync()
         {
             var list = new List<AppItem>();
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
 
             foreach (var repo in App.Repositories)
             {

@@ -3,7 +3,7 @@ using Windows.Storage.Streams;
 
 namespace Windows.Web.Http
 {
-    public sealed class HttpClient
+    public sealed class HttpClient : IDisposable
     {
         internal static readonly System.Net.Http.HttpClient Net = new System.Net.Http.HttpClient();
 
@@ -13,6 +13,9 @@ namespace Windows.Web.Http
         /// <summary>Does not throw on a failed status; only a failed connection throws.</summary>
         public async Task<HttpResponseMessage> GetAsync(Uri uri)
             => new HttpResponseMessage(await Net.GetAsync(uri, System.Net.Http.HttpCompletionOption.ResponseHeadersRead));
+
+        /// <summary>All clients share one connection pool, which stays open.</summary>
+        public void Dispose() { }
     }
 
     public sealed class HttpResponseMessage : IDisposable
