@@ -38,9 +38,10 @@ namespace MEmarket.Services
         /// <summary>
         /// Загружает и возвращает список установленных приложений.
         /// </summary>
-        public static List<TrackedApp> LoadApps()
+        public static List<TrackedApp> LoadApps(bool throwOnError = false)
         {
-            // A missing, unreadable or corrupt file all read as an empty list, never null.
+            // A missing file reads as an empty list, never null. An unreadable or corrupt one
+            // reads so too, unless throwOnError asks for the error instead.
             try
             {
                 using (var store = IsolatedStorageFile.GetUserStoreForApplication())
@@ -55,7 +56,7 @@ namespace MEmarket.Services
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception) when (!throwOnError)
             {
                 return new List<TrackedApp>();
             }
@@ -67,8 +68,9 @@ namespace MEmarket.Services
         public static void RegisterInstalledApp(string id, string name, string icon, string version, string repoUrl, string appUrl)
         {
             // Read-modify-write of the whole file with no locking; concurrent registrations can
-            // lose one another's entry.
-            var apps = LoadApps();
+            // lose one another's entry. A stored file that cannot be read throws here and is left
+            // as it is, instead of being overwritten by a list holding only this app.
+            var apps = LoadApps(throwOnError: true);
             
             // Удаляем старую запись с таким же ID, если она есть (для обновления)
             apps.RemoveAll(a => a.Id == id);
