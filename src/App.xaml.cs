@@ -98,15 +98,13 @@ namespace MEmarket
         public static async Task LoadAppsAsync()
         {
             var list = new List<Models.AppItem>();
-            using var _httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
             foreach(var rep in Repositories)
             {
                 try
                 {
-                    var currentTimespan = DateTime.Now;
-                    var currentTimeSpanTicks = currentTimespan.Ticks;
-                    var v = currentTimeSpanTicks.ToString();
-                    string response = await _httpClient.GetStringAsync(new Uri(rep.Url + "?v=" + v));
+                    string cacheBuster = DateTime.Now.Ticks.ToString();
+                    string response = await httpClient.GetStringAsync(new Uri(rep.Url + "?v=" + cacheBuster));
                     var parsed = Windows.Data.Json.JsonObject.Parse(response);
                     if (parsed.ContainsKey("apps") && parsed["apps"].ValueType == Windows.Data.Json.JsonValueType.Array)
                     {
