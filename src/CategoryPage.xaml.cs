@@ -88,12 +88,11 @@ namespace MEmarket
         /// <param name="e">Event data that describes the item clicked.</param>
         private void ItemView_ItemClick(object sender, ItemClickEventArgs e)
         {
-            // Despite its name, this holds the whole clicked AppItem, and that object is what
-            // AppPage receives as its navigation parameter.
-            var itemId = (AppItem)e.ClickedItem;
+            // The whole clicked AppItem is what AppPage receives as its navigation parameter.
+            var clickedItem = (AppItem)e.ClickedItem;
             // Navigate returns false when the navigation does not happen; that case is turned into
             // an exception with a localized message from the "Resources" resource map.
-            if (!Frame.Navigate(typeof(AppPage), itemId))
+            if (!Frame.Navigate(typeof(AppPage), clickedItem))
             {
                 var resourceLoader = ResourceLoader.GetForCurrentView("Resources");
                 throw new Exception(resourceLoader.GetString("NavigationFailedExceptionMessage"));
