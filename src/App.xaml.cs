@@ -352,7 +352,7 @@ namespace MEmarket
                             Windows.Storage.Streams.Buffer buffer = new Windows.Storage.Streams.Buffer(65536);
                             while (true)
                             {
-                                var readBuffer = await inputStream.ReadAsync(buffer, 65536, Windows.Storage.Streams.InputStreamOptions.Partial);
+                                var readBuffer = await inputStream.ReadAsync(buffer, buffer.Capacity, Windows.Storage.Streams.InputStreamOptions.Partial);
                                 if (readBuffer.Length == 0)
                                     break;
 
