@@ -344,11 +344,10 @@ namespace MEmarket
                     using (var response = (await httpClient.GetAsync(new Uri(downloadUrl))).EnsureSuccessStatusCode())
                     using (var inputStream = await response.Content.ReadAsInputStreamAsync())
                     {
-                        Stream fileStream = await file.OpenStreamForWriteAsync();
-                        // A file picked to be overwritten keeps its old length until it is cut.
-                        fileStream.SetLength(0);
-                        using (var outputStream = fileStream)
+                        using (var outputStream = await file.OpenStreamForWriteAsync())
                         {
+                            // A file picked to be overwritten keeps its old length until it is cut.
+                            outputStream.SetLength(0);
                             Windows.Storage.Streams.Buffer buffer = new Windows.Storage.Streams.Buffer(65536);
                             while (true)
                             {
