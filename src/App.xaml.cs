@@ -62,10 +62,10 @@ namespace MEmarket
         }
         private void LoadSettings()
         {
-            var set = ApplicationData.Current.LocalSettings;
-            if (set.Values.ContainsKey("ShowAllOs"))
+            var settings = ApplicationData.Current.LocalSettings;
+            if (settings.Values.ContainsKey("ShowAllOs"))
             {
-                ShowAllOs = (bool)set.Values["ShowAllOs"];
+                ShowAllOs = (bool)settings.Values["ShowAllOs"];
             }
             else
             {
@@ -75,8 +75,8 @@ namespace MEmarket
 
         public static void SaveSettings()
         {
-            var set = ApplicationData.Current.LocalSettings;
-            set.Values["ShowAllOs"] = ShowAllOs;
+            var settings = ApplicationData.Current.LocalSettings;
+            settings.Values["ShowAllOs"] = ShowAllOs;
         }
 
         public static void SaveRepositories()
